@@ -1,0 +1,9 @@
+using SQLite;
+
+namespace RennoTia.Data
+{
+    public interface ISQLite
+    {
+        SQLiteConnection GetConnection();
+    }
+}

@@ -1,0 +1,125 @@
+using System;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using RennoTia.Models;
+
+namespace RennoTia
+{
+    public partial class MainPage : ContentPage
+    {
+        public MainPage()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Navigates to the ConnectPage form
+        /// </summary>
+        void AddNewDevice(object sender, EventArgs e)
+        {
+            Application.Current.MainPage.Navigation.PushAsync(new ConnectPage());
+        }
+
+        void ClearDatabase(object sender, EventArgs e)
+        {
+            App.DeviceDatabase.ClearDatabase();
+            // Removes children from the front until the grid is empty.
+            while (DeviceGrid.Children.Count > 0)
+            {
+                DeviceGrid.Children.RemoveAt(0);
+            }
+        }
+
+        /// <summary>
+        /// Create new PrinodorDevice object and add it to DeviceGrid
+        /// </summary>
+        /// <param name="device">Devices object contains all the neccessary informations about device</param>
+        public int NewDevice(Devices device)
+        {
+            var prinodorDevice = new PrinodorDevice(device.Username, device.Passsword, device.IpAddress, device.Port, device.DeviceName, device.DeviceType, device.Id, device.IsSecure);
+            // A device that gets no session and was never connected before is removed from the
+            // database and not shown. Returns 0 in that case, 1 when it is added to the grid.
+            if (prinodorDevice.SId == "" && !device.WasConnected)
+            {
+                App.DeviceDatabase.DeleteDevice(device.Id);
+                return 0;
+            }
+            else
+            {
+                DeviceGrid.Children.Add(prinodorDevice);
+                return 1;
+            }
+        }
+
+        /// <summary>
+        /// Loops through all devices, generate session id, and update states if device is sucessfully connected, else is set as inactive
+        /// </summary>
+        public void AppResumed()
+        {
+            // Every grid child must be a PrinodorDevice, or the cast throws.
+            foreach (View child in DeviceGrid.Children)
+            {
+                PrinodorDevice device = (PrinodorDevice)child;
+                device.GenerateSId();
+                // An empty SId means no session was obtained, so the device is shown as inactive.
+                if (device.SId != "")
+                {
+                    device.DeviceActive();
+                    device.UpdateStates();
+                }
+                else
+                {
+                    device.DeviceInactive();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Loops through all devices and stop update timer (fix issue on Android devices)
+        /// </summary>
+        public void AppSleep()
+        {
+            foreach (View child in DeviceGrid.Children)
+            {
+                PrinodorDevice device = (PrinodorDevice)child;
+                // Only stops status updates; the device stays in the grid and gets a new session
+                // in AppResumed.
+                device._statusUpdateTimer.Enabled = false;
+            }
+        }
+
+        /// <summary>
+        /// Return device in DeviceGrid by Ip address
+        /// </summary>
+        /// <param name="ipAddress">Device Ip address</param>
+        public PrinodorDevice GetDeviceByIp(string ipAddress)
+        {
+            foreach (View child in DeviceGrid.Children)
+            {
+                PrinodorDevice device = (PrinodorDevice)child;
+                if (device.IpAddress == ipAddress)
+                {
+                    return device;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Delete device from DeviceGrid
+        /// </summary>
+        /// <param name="ipAddress">Device ip address</param>
+        /// <param name="deviceName">Device display name</param>
+        /// <param name="id">unique identificator in database tabele (important)</param>
+        public async void DeleteDevice(string ipAddress, string deviceName, int id)
+        {
+            bool delete = await DisplayAlert("Delete device", "Would you like to delete device " + deviceName + " (" + ipAddress + ")?", "Yes", "No");
+            // Nothing is removed unless the user answers Yes.
+            if (!delete) return;
+            // The grid entry is matched by IP (first match), but the database row by its unique
+            // id.
+            DeviceGrid.Children.Remove(GetDeviceByIp(ipAddress));
+            App.DeviceDatabase.DeleteDevice(id);
+        }
+    }
+}
