@@ -20,6 +20,14 @@ namespace RennoTia
             Application.Current.MainPage.Navigation.PushAsync(new ConnectPage());
         }
 
+        /// <summary>
+        /// Navigates to the DiscoverPage
+        /// </summary>
+        void OpenDiscoverPage(object sender, EventArgs e)
+        {
+            Application.Current.MainPage.Navigation.PushAsync(new DiscoverPage());
+        }
+
         void ClearDatabase(object sender, EventArgs e)
         {
             App.DeviceDatabase.ClearDatabase();

@@ -84,6 +84,7 @@ namespace RennoTia
             _devicePort = new Label {Text = port};
             _deviceType = new Label {Text = deviceType};
 
+            _statusUpdateTimer.Elapsed += UpdateStatesAsync;
             if (SId != "")
             {
                 var names = _nc.GetOutputNames(SId);
@@ -95,7 +96,6 @@ namespace RennoTia
                 EnableToggleEvent();
                 EnableMasterToggleEvent();
                 UpdateStates();
-                _statusUpdateTimer.Elapsed += UpdateStatesAsync;
                 _statusUpdateTimer.Enabled = true;
             }
             else
@@ -126,10 +126,10 @@ namespace RennoTia
             EnableMasterToggleEvent();
 
             RemoveToggleEvent();
-            _outToggle1.IsToggled = states[1];
-            _outToggle2.IsToggled = states[2];
-            _outToggle3.IsToggled = states[3];
-            _outToggle4.IsToggled = states[0];
+            _outToggle1.IsToggled = states[0];
+            _outToggle2.IsToggled = states[1];
+            _outToggle3.IsToggled = states[2];
+            _outToggle4.IsToggled = states[3];
             EnableToggleEvent();
         }
 
