@@ -96,11 +96,12 @@ namespace Outlet
                     var parameters = device.Elements("param").ToDictionary(p => (string)p.Attribute("name"));
                     XElement output = parameters["output"];
                     var numbers = output.HasElements ? output.Elements("value").Select(v => (int)v) : new[] { (int)output };
+                    int value = (int)parameters["value"];
                     foreach (int number in numbers)
                     {
-                        Outputs[number - 1] = (int)parameters["value"] == 1;
+                        Outputs[number - 1] = value == 1;
                     }
-                    return Log($"SetOut {string.Join(",", numbers)} to {(int)parameters["value"]}: " + States(), "<response><result>ok</result></response>");
+                    return Log($"SetOut {string.Join(",", numbers)} to {value}: " + States(), "<response><result>ok</result></response>");
                 }
                 return Log("refused: unknown request", "<response><error>unknown request</error></response>");
             }
