@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using RennoTia.Models;
@@ -124,9 +125,8 @@ namespace RennoTia
             bool delete = await DisplayAlert("Delete device", "Would you like to delete device " + deviceName + " (" + ipAddress + ")?", "Yes", "No");
             // Nothing is removed unless the user answers Yes.
             if (!delete) return;
-            // The grid entry is matched by IP (first match), but the database row by its unique
-            // id.
-            DeviceGrid.Children.Remove(GetDeviceByIp(ipAddress));
+            // The grid entry and the database row are both matched by the unique id.
+            DeviceGrid.Children.Remove(DeviceGrid.Children.Cast<PrinodorDevice>().First(device => device.Id == id));
             App.DeviceDatabase.DeleteDevice(id);
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Security;
+using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
@@ -37,10 +38,10 @@ namespace RennoTia
                 protocol = "http://";
             try
             {
-                //Accepts a certificate regardless of issuer or trust
+                //Accepts only a certificate that is trusted and issued for the device's address
                 ServicePointManager.ServerCertificateValidationCallback =
                     new RemoteCertificateValidationCallback((s, cert, chain, ssl) =>
-                        true);
+                        ssl == SslPolicyErrors.None);
                 var request =
                     (HttpWebRequest) WebRequest.Create(protocol + _ipAddress + "/xml");
                 request.Method = "POST";
@@ -73,7 +74,7 @@ namespace RennoTia
             {
                 string request =
                     "<?xml version =\"1.0\" encoding=\"utf-8\"?><request sessionID=\"\"><session action=\"login\"><credentials><username>{0}</username><password>{1}</password></credentials><usedAddress>{2}</usedAddress></session></request>";
-                request = string.Format(request, username, password, deviceAddress);
+                request = string.Format(request, SecurityElement.Escape(username), SecurityElement.Escape(password), SecurityElement.Escape(deviceAddress));
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(XmlRequest(request));

@@ -35,25 +35,50 @@ namespace Outlet
         }
 
         /// <summary>
-        /// Starts an outlet on 127.0.0.1:port; with https, under a self-signed certificate made now.
+        /// Starts an outlet on 127.0.0.1:port; with https, under a self-signed certificate made now,
+        /// which this user's trusted root certificates hold until the outlet stops, as a phone does
+        /// once its user installs the device's certificate.
         /// </summary>
         public static OutletDevice Start(int port, bool https, string username = "admin", string password = "admin")
         {
             var outlet = new OutletDevice(username, password);
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
+            X509Certificate2 certificate = https ? SelfSignedCertificate() : null;
             builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port, listen =>
             {
                 if (https)
                 {
-                    listen.UseHttps(SelfSignedCertificate());
+                    listen.UseHttps(certificate);
                 }
             }));
             outlet.Server = builder.Build();
             outlet.Server.MapPost("/xml", async (HttpRequest request) =>
                 Results.Content(outlet.Answer(await new StreamReader(request.Body).ReadToEndAsync()), "application/xml"));
             outlet.Server.Start();
+            if (https)
+            {
+                Trust(certificate, true);
+                outlet.Server.Lifetime.ApplicationStopped.Register(() => Trust(certificate, false));
+            }
             return outlet;
+        }
+
+        private static void Trust(X509Certificate2 certificate, bool trusted)
+        {
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                X509Certificate2 publicPart = X509CertificateLoader.LoadCertificate(certificate.RawData);
+                if (trusted)
+                {
+                    store.Add(publicPart);
+                }
+                else
+                {
+                    store.Remove(publicPart);
+                }
+            }
         }
 
         private static X509Certificate2 SelfSignedCertificate()

@@ -76,14 +76,14 @@ namespace RennoTia.Tests
         /// <summary>
         /// Opens the connect form (unless it is open), fills it in as a user does and taps CONNECT.
         /// </summary>
-        private static void Connect(int port, string password = "admin", bool https = false)
+        private static void Connect(int port, string password = "admin", bool https = false, string host = "127.0.0.1")
         {
             if (CurrentPage == App.AppBase)
             {
                 Tap("Add");
             }
             List<Entry> entries = CurrentPage.Descendants().OfType<Entry>().ToList();
-            entries[0].Text = "127.0.0.1:" + port;
+            entries[0].Text = host + ":" + port;
             entries[3].Text = password;
             CurrentPage.Descendants().OfType<Switch>().Single().IsToggled = https;
             CurrentPage.Descendants().OfType<Button>().Single().SendClicked();
@@ -175,13 +175,19 @@ namespace RennoTia.Tests
         public void AddDeviceOverHttps()
         {
             int port = FreePort();
-            OutletDevice.Start(port, true);
+            OutletDevice outlet = OutletDevice.Start(port, true);
             Platform.Run(() =>
             {
                 Connect(port, https: true);
                 Assert.True(Assert.Single(Cards).IsEnabled);
                 Assert.True(App.DeviceDatabase.GetDevices().Single().IsSecure);
+
+                // The outlet's certificate is issued for 127.0.0.1, not for localhost.
+                Connect(port, https: true, host: "localhost");
+                Assert.Equal("Unable to connect to your device.", _alerts.Single().Title);
+                Assert.Single(Cards);
             });
+            outlet.Server.StopAsync().Wait();
         }
 
         [Fact]
