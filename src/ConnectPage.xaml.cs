@@ -35,10 +35,10 @@ namespace RennoTia
             string name = FormDeviceName.Text ?? "MyPrinodor";
             string type = FormTypePicker.SelectedItem.ToString();
             bool is_secure = IsSecureSwitch.IsToggled;
-            // Online single output question
-            bool is_short = false;
+            // Not known to be online until NewDevice below has reached it
+            bool wasConnected = false;
 
-            Devices newDevice = new Devices(username, password, ip, name, type, is_secure, is_short);
+            Devices newDevice = new Devices(username, password, ip, name, type, is_secure, wasConnected);
 
             // Save the settings for this device in case it turns out to be online
             App.DeviceDatabase.SaveDevice(newDevice);
