@@ -47,8 +47,7 @@ namespace RennoTia
                 request.Method = "POST";
                 request.KeepAlive = true;
                 request.Timeout = 5000;
-                string post = xmlRequest;
-                byte[] postbytes = Encoding.UTF8.GetBytes(post);
+                byte[] postbytes = Encoding.UTF8.GetBytes(xmlRequest);
                 request.ContentType = "application/xml";
                 Stream reqStream = request.GetRequestStream();
                 reqStream.Write(postbytes, 0, postbytes.Length);
