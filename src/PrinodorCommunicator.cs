@@ -112,11 +112,11 @@ namespace RennoTia
             doc.LoadXml(XmlRequest(string.Format(request, sId)));
             XmlNodeList elemlist = doc.GetElementsByTagName("var");
 
-            foreach (XmlElement attribute in elemlist)
+            foreach (XmlElement element in elemlist)
             {
-                if (attribute.GetAttribute("key").Contains(target))
+                if (element.GetAttribute("key").Contains(target))
                 {
-                    return attribute.InnerText + " " + attribute.GetAttribute("defaultUnit");
+                    return element.InnerText + " " + element.GetAttribute("defaultUnit");
                 }
             }
 
@@ -140,11 +140,11 @@ namespace RennoTia
             }
 
             XmlNodeList elemlist = doc.GetElementsByTagName("var");
-            foreach (XmlElement attribute in elemlist)
+            foreach (XmlElement element in elemlist)
             {
-                if (!attribute.GetAttribute("key").Contains("state"))
+                if (!element.GetAttribute("key").Contains("state"))
                     continue;
-                states.Add(attribute.InnerText == "on");
+                states.Add(element.InnerText == "on");
             }
 
             return states;
@@ -161,9 +161,9 @@ namespace RennoTia
             XmlNodeList elemList = doc.GetElementsByTagName("do");
             List<string> names = new List<string>();
 
-            foreach (XmlElement attribute in elemList)
+            foreach (XmlElement element in elemList)
             {
-                XmlNodeList desc = attribute.GetElementsByTagName("description");
+                XmlNodeList desc = element.GetElementsByTagName("description");
                 names.Add(desc[0].InnerText);
             }
 
@@ -192,26 +192,26 @@ namespace RennoTia
                         {
                             try
                             {
-                                string state = reader.GetAttribute("key");
-                                if (state == null || !state.Contains("state"))
+                                string key = reader.GetAttribute("key");
+                                if (key == null || !key.Contains("state"))
                                     continue;
                                 reader.Read();
-                                if (state.Contains("output1_state"))
+                                if (key.Contains("output1_state"))
                                 {
                                     states[0] = reader.Value == "on";
                                 }
 
-                                if (state.Contains("output2_state"))
+                                if (key.Contains("output2_state"))
                                 {
                                     states[1] = reader.Value == "on";
                                 }
 
-                                if (state.Contains("output3_state"))
+                                if (key.Contains("output3_state"))
                                 {
                                     states[2] = reader.Value == "on";
                                 }
 
-                                if (state.Contains("output4_state"))
+                                if (key.Contains("output4_state"))
                                 {
                                     states[3] = reader.Value == "on";
                                 }
