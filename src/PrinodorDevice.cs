@@ -22,7 +22,7 @@ namespace RennoTia
         public readonly string Port;
         public int Id => _id;
         private readonly Switch _masterSwitch;
-        private readonly PrinodorCommunicator _nc;
+        private readonly PrinodorCommunicator _communicator;
         private readonly Label _output1;
         private readonly Label _output2;
         private readonly Label _output3;
@@ -74,7 +74,7 @@ namespace RennoTia
             Port = port;
             _id = deviceId;
             _isSecure = isSecure;
-            _nc = new PrinodorCommunicator(IpAddress, port, _isSecure);
+            _communicator = new PrinodorCommunicator(IpAddress, port, _isSecure);
             GenerateSId();
             Padding = new Thickness(10, 10, 10, 10);
             BackgroundColor = Color.White;
@@ -88,7 +88,7 @@ namespace RennoTia
             _statusUpdateTimer.Elapsed += UpdateStatesAsync;
             if (SId != "")
             {
-                var names = _nc.GetOutputNames(SId);
+                var names = _communicator.GetOutputNames(SId);
                 _output1 = new Label {Text = names[0]};
                 _output2 = new Label {Text = names[1]};
                 _output3 = new Label {Text = names[2]};
@@ -111,7 +111,7 @@ namespace RennoTia
 
         public void GenerateSId()
         {
-            SId = _nc.GetSessionId(_username, _password, IpAddress);
+            SId = _communicator.GetSessionId(_username, _password, IpAddress);
         }
 
         public void DeleteDevice(object sender, LongPressEventArgs e)
@@ -121,7 +121,7 @@ namespace RennoTia
 
         public void UpdateStates()
         {
-            List<bool> states = _nc.OutStates(SId);
+            List<bool> states = _communicator.OutStates(SId);
             RemoveMasterToggleEvent();
             _masterSwitch.IsToggled = states.Contains(true);
             EnableMasterToggleEvent();
@@ -136,7 +136,7 @@ namespace RennoTia
 
         private async void UpdateStatesAsync(object sender, System.EventArgs e)
         {
-            List<bool> states = await _nc.OutStatesAsync(SId);
+            List<bool> states = await _communicator.OutStatesAsync(SId);
             Device.BeginInvokeOnMainThread(() =>
             {
                 RemoveMasterToggleEvent();
@@ -167,22 +167,22 @@ namespace RennoTia
 
         private void SwitchClickAction1(object sender, ToggledEventArgs e)
         {
-            _nc.OutletSet(1, _outToggle1.IsToggled ? 1 : 0, SId);
+            _communicator.OutletSet(1, _outToggle1.IsToggled ? 1 : 0, SId);
         }
 
         private void SwitchClickAction2(object sender, ToggledEventArgs e)
         {
-            _nc.OutletSet(2, _outToggle2.IsToggled ? 1 : 0, SId);
+            _communicator.OutletSet(2, _outToggle2.IsToggled ? 1 : 0, SId);
         }
 
         private void SwitchClickAction3(object sender, ToggledEventArgs e)
         {
-            _nc.OutletSet(3, _outToggle3.IsToggled ? 1 : 0, SId);
+            _communicator.OutletSet(3, _outToggle3.IsToggled ? 1 : 0, SId);
         }
 
         private void SwitchClickAction4(object sender, ToggledEventArgs e)
         {
-            _nc.OutletSet(4, _outToggle4.IsToggled ? 1 : 0, SId);
+            _communicator.OutletSet(4, _outToggle4.IsToggled ? 1 : 0, SId);
         }
 
         private void RemoveToggleEvent()
@@ -229,7 +229,7 @@ namespace RennoTia
 
         private void MasterSwitchAction(object sender, ToggledEventArgs e)
         {
-            _nc.OutletSetAll(_masterSwitch.IsToggled ? 1 : 0, SId);
+            _communicator.OutletSetAll(_masterSwitch.IsToggled ? 1 : 0, SId);
         }
 
 
@@ -238,7 +238,7 @@ namespace RennoTia
             _deviceName.Text = name;
         }
 
-        public void Init(bool avaiable)
+        public void Init(bool available)
         {
             Content = _body;
             _body.Children.Add(_deviceName);
@@ -270,7 +270,7 @@ namespace RennoTia
             _outToggle4.SetValue(Grid.RowProperty, 6);
             _body.LongPressing += DeleteDevice;
 
-            if (!avaiable)
+            if (!available)
             {
                 IsEnabled = false;
                 _masterSwitch.IsEnabled = false;
