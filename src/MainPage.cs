@@ -66,9 +66,8 @@ namespace RennoTia
         public void AppResumed()
         {
             // Every grid child must be a PrinodorDevice, or the cast throws.
-            foreach (View child in DeviceGrid.Children)
+            foreach (PrinodorDevice device in DeviceGrid.Children)
             {
-                PrinodorDevice device = (PrinodorDevice)child;
                 device.GenerateSId();
                 // An empty SId means no session was obtained, so the device is shown as inactive.
                 if (device.SId != "")
@@ -88,9 +87,8 @@ namespace RennoTia
         /// </summary>
         public void AppSleep()
         {
-            foreach (View child in DeviceGrid.Children)
+            foreach (PrinodorDevice device in DeviceGrid.Children)
             {
-                PrinodorDevice device = (PrinodorDevice)child;
                 // Only stops status updates; the device stays in the grid and gets a new session
                 // in AppResumed.
                 device._statusUpdateTimer.Enabled = false;
@@ -103,9 +101,8 @@ namespace RennoTia
         /// <param name="ipAddress">Device Ip address</param>
         public PrinodorDevice GetDeviceByIp(string ipAddress)
         {
-            foreach (View child in DeviceGrid.Children)
+            foreach (PrinodorDevice device in DeviceGrid.Children)
             {
-                PrinodorDevice device = (PrinodorDevice)child;
                 if (device.IpAddress == ipAddress)
                 {
                     return device;
