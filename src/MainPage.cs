@@ -123,7 +123,7 @@ namespace RennoTia
             // Nothing is removed unless the user answers Yes.
             if (!delete) return;
             // The grid entry and the database row are both matched by the unique id.
-            DeviceGrid.Children.Remove(DeviceGrid.Children.Cast<PrinodorDevice>().First(device => device.Id == id));
+            DeviceGrid.Children.Remove(DeviceGrid.Children.Cast<PrinodorDevice>().First(device => device.DeviceId == id));
             App.DeviceDatabase.DeleteDevice(id);
         }
     }

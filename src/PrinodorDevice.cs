@@ -20,7 +20,7 @@ namespace RennoTia
         private readonly Label _deviceType;
         public readonly string IpAddress;
         public readonly string Port;
-        public int Id => _id;
+        public int DeviceId => _id;
         private readonly Switch _masterSwitch;
         private readonly PrinodorCommunicator _communicator;
         private readonly Label _output1;
